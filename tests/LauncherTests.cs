@@ -54,7 +54,8 @@ public sealed class LauncherTests : IDisposable
         File.SetLastWriteTimeUtc(Path.Combine(Data, "reports", "old", "live_guard_status.json"), DateTime.UtcNow.AddHours(-1));
         Assert.Equal(expected, Run(Package(), "", () =>
         {
-            while (Observers().Length == 0)
+            // The status is written once this start's observer runs, so after the launcher's start.
+            while (!Observers().Any(observer => observer.StartTime > started))
             {
                 Thread.Sleep(500);
             }
