@@ -86,7 +86,6 @@ internal static class Program
     private static InstallOutcome Install(string root, ProgressForm progress)
     {
         InstallOutcome outcome = new InstallOutcome();
-        DateTime startedUtc = DateTime.UtcNow;
         // Local time is used here because the log lines carry local-time stamps (see TryLogTime).
         DateTime startedLocal = DateTime.Now;
         progress.SetText("正在安装并启动 AI Observer（约 30–90 秒）……\r\nInstalling and starting AI Observer (30-90 seconds)...");
@@ -99,6 +98,8 @@ internal static class Program
         {
             throw new InvalidOperationException(BuildError("AI Observer installation failed / 安装失败", install));
         }
+        // Taken once the installer has stopped the previous observers, so none of their status writes count.
+        DateTime startedUtc = DateTime.UtcNow;
         // The installer reports its results as pipe-separated lines on stdout: STOPPED|pid|path,
         // INSTALLED|path|version and LOCK_BUSY|... . Any other output line is ignored.
         foreach (string line in install.Output.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
@@ -139,8 +140,8 @@ internal static class Program
 
         // Only the status file the observer itself wrote counts.
         progress.SetText("观察器已启动，正在等待它连上 MT5 并输出第一条决策……\r\nWaiting for the first status from the observer...");
-        // This uses UTC because file write times are compared against the start of this install.
-        // Status files older than that are ignored, so a previous run's status cannot count.
+        // This uses UTC because file write times are compared against the end of the installer run.
+        // Status files older than that are ignored, so a previous observer's status cannot count.
         ReadStatus(startedUtc, 90000, outcome);
         // Only a RUNNING_AUTHORIZED status counts as healthy. Any other status means the observer
         // is running but not yet authorised.
@@ -229,8 +230,8 @@ internal static class Program
         return 0;
     }
 
-    // Reads the status file the observer itself wrote since this install
-    // started, including the latest decision and its time.
+    // Reads the status file the observer itself wrote since the installer
+    // returned, including the latest decision and its time.
     private static void ReadStatus(DateTime startedUtc, int timeout, InstallOutcome outcome)
     {
         string reports = Path.Combine(ProgramDataRoot(), "reports");

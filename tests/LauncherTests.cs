@@ -52,7 +52,12 @@ public sealed class LauncherTests : IDisposable
         // An authorised status from before this start must not count.
         WriteStatus("old", "RUNNING_AUTHORIZED");
         File.SetLastWriteTimeUtc(Path.Combine(Data, "reports", "old", "live_guard_status.json"), DateTime.UtcNow.AddHours(-1));
-        Assert.Equal(expected, Run(Package(), "", () =>
+        // Nor one that a previous observer writes while the installer runs, before the installer stops it.
+        string package = Package();
+        string installer = Path.Combine(package, "Install-GARLEVO-AI-Observer.ps1");
+        File.WriteAllText(installer, "New-Item -Force '" + Path.Combine(Data, "reports", "previous", "live_guard_status.json")
+            + "' -Value '{\"observer_status\": \"RUNNING_AUTHORIZED\"}'\n" + File.ReadAllText(installer));
+        Assert.Equal(expected, Run(package, "", () =>
         {
             // The status is written once this start's observer runs, so after the launcher's start.
             while (!Observers().Any(observer => observer.StartTime > started))
