@@ -59,11 +59,13 @@ public sealed class LauncherTests : IDisposable
             + "' -Value '{\"observer_status\": \"RUNNING_AUTHORIZED\"}'\n" + File.ReadAllText(installer));
         Assert.Equal(expected, Run(package, "", () =>
         {
-            // The status is written once this start's observer runs, so after the launcher's start.
-            while (!Observers().Any(observer => observer.StartTime > started))
+            // The status is written once this start's observer runs and the installer has ended,
+            // while the launcher still watches the observer for 12 s before it reads.
+            while (!Observers().Any(observer => observer.StartTime > started) || Process.GetProcessesByName("pwsh").Length > 0)
             {
                 Thread.Sleep(500);
             }
+            Thread.Sleep(3000);
             WriteStatus(Path.Combine("new", "deeper"), status);
         }));
     }
